@@ -13,13 +13,13 @@ namespace ItemSearch.Tests
     {
         private readonly TextWriter _console = System.Console.Out;
         private readonly StringWriter _out = new StringWriter();
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "itemsearch-" + Guid.NewGuid().ToString("N"));
         private Game _game;
 
         protected World()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "itemsearch-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Directory.SetCurrentDirectory(folder);
+            Directory.CreateDirectory(_folder);
+            Directory.SetCurrentDirectory(_folder);
             System.Console.SetOut(_out);
         }
 
@@ -36,6 +36,11 @@ namespace ItemSearch.Tests
 
         protected void Restart() => _game = null;
 
-        public void Dispose() => System.Console.SetOut(_console);
+        public void Dispose()
+        {
+            System.Console.SetOut(_console);
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            Directory.Delete(_folder, true);
+        }
     }
 }
