@@ -93,14 +93,15 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, description, defaultValue);
+            T value = defaultValue;
             if (_stored.TryGetValue(section + "." + key, out var text))
             {
                 // A value that does not read as the entry's type leaves the default.
-                try { entry.Value = (T)ConfigEntryBase.Read(typeof(T), text); }
+                try { value = (T)ConfigEntryBase.Read(typeof(T), text); }
                 catch (FormatException) { }
                 catch (ArgumentException) { }
             }
+            var entry = new ConfigEntry<T>(this, section, key, description, value);
             _entries.Add(entry);
             Save();
             return entry;
@@ -181,7 +182,7 @@ namespace BepInEx.Configuration
             Section = section;
             Key = key;
             Description = description;
-            _value = value;
+            _value = Clamp(value);
         }
 
         internal override object BoxedValue => _value;
@@ -192,10 +193,15 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                var acceptable = Description.AcceptableValues;
-                _value = acceptable == null ? value : (T)acceptable.Clamp(value);
+                _value = Clamp(value);
                 _file.Save();
             }
+        }
+
+        private T Clamp(T value)
+        {
+            var acceptable = Description.AcceptableValues;
+            return acceptable == null ? value : (T)acceptable.Clamp(value);
         }
     }
 

@@ -14,8 +14,7 @@ namespace UnityEngine
         /// <summary>Runs one frame: every live behaviour's Update, then every one's LateUpdate.</summary>
         public static void RunFrame()
         {
-            var live = GameObject.All.Where(g => g.activeInHierarchy)
-                .SelectMany(g => g.Components.OfType<MonoBehaviour>()).ToList();
+            var live = GameObject.All.SelectMany(g => g.Components.OfType<MonoBehaviour>()).ToList();
             foreach (var message in new[] { "Update", "LateUpdate" })
                 foreach (var behaviour in live)
                     if (behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy)
