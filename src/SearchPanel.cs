@@ -272,6 +272,7 @@ namespace ItemSearch
         {
             _searchView.SetActive(!show);
             _settingsView.SetActive(show);
+            _capturingKey = false; // a key capture ends with the view its button is in
             SetButtonText(_settingsButton, show ? "Back" : "Settings");
 
             if (show)

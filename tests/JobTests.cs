@@ -139,6 +139,11 @@ namespace ItemSearch.Tests
             Assert.Contains(Open, Run("key F3", "show"));
             Assert.Contains(Closed, Run("key F5", "show"));
             Assert.Contains(Open, Run("key F5", "show"));
+
+            // Back during capture ends it: Enter searches again and binds nothing.
+            shown = Run("click Settings", "click F5", "click Back", "key Return", "show");
+            Assert.Contains("Type an item name first.", shown);
+            Assert.Contains("config: SearchKey = F5", shown);
         }
     }
 }
