@@ -285,7 +285,7 @@ namespace ItemSearch
             else if (_open)
             {
                 // The radius may have changed in Settings, so the list is rebuilt from a new scan.
-                Rescan(); // the radius may have changed
+                Rescan();
                 RefreshResults();
                 FocusQuery();
             }
@@ -510,7 +510,7 @@ namespace ItemSearch
         {
             GameObject button = GUIManager.Instance.CreateButton(text, parent, TopCenter, TopCenter, pos, width, height);
             // Clearing the select sound prefab silences the sound when a button is selected.
-            button.GetComponent<ButtonSfx>().m_selectSfxPrefab = null; // no select sound
+            button.GetComponent<ButtonSfx>().m_selectSfxPrefab = null;
             button.GetComponent<Button>().onClick.AddListener(onClick);
             return button;
         }
@@ -550,7 +550,7 @@ namespace ItemSearch
 
                 var bg = _go.GetComponent<Image>();
                 // The background is white so the Button's tint colors show exactly as given.
-                bg.color = Color.white; // Button tints it via colors
+                bg.color = Color.white;
                 Button button = _go.GetComponent<Button>();
                 button.targetGraphic = bg;
                 button.colors = new ColorBlock
